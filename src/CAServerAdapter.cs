@@ -213,12 +213,11 @@ namespace CAServerAdapter
         /// </summary>
         public bool SrvSignData(string szInput,ref string szOutput)
         {
+            Cryp_Com.Crypt_CLS crypt = null;
             try
             {
-                Cryp_Com.Crypt_CLS crypt = new Cryp_Com.Crypt_CLSClass();
-                // This ignores the Provider, Container and PassWord properties and opens with
-                // fixed values; only the provider type comes from the instance.
-                crypt.OpenDevice("authclt", "Slot1", this.CRYPT_PROV_TYPE_AUTHCLT, "PASSWORD_PLACEHOLDER");
+                crypt = new Cryp_Com.Crypt_CLSClass();
+                crypt.OpenDevice(m_szProvider, m_szContainer, this.CRYPT_PROV_TYPE_AUTHCLT, m_szPWD);
                 if (crypt.ErrCode == 0)
 
                 {
@@ -250,6 +249,13 @@ namespace CAServerAdapter
             {
                 szOutput = "";
                 return false;
+            }
+            finally
+            {
+                if (crypt != null)
+                {
+                    crypt.CloseDevice();
+                }
             }
 
         }

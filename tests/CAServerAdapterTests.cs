@@ -60,7 +60,6 @@ namespace CAServerAdapter.Tests
             Assert.Throws<CAException>(() => m_adapter.SrvHello("hello", ref szRet, ref szCode, ref szErr));
             Assert.Contains("OpenDevice", szErr);
 
-            m_adapter.CRYPT_PROV_TYPE_AUTHCLT = 1;
             Assert.False(m_adapter.SrvSignData("data", ref szOutput));
             Assert.Equal("", szOutput);
         }
