@@ -12,7 +12,7 @@ namespace CAServerAdapter
         private string m_szProvider = "authclt";
         private string m_szContainer = "Slot1";
         private string m_szPWD = "PASSWORD_PLACEHOLDER";
-        private int m_nCRYPT_PROV_TYPE_AUTHCLT = (int)1540;//RW_AUTH_ENDPOINT_CLIENT;
+        private int m_nCRYPT_PROV_TYPE_AUTHCLT = 1540;//RW_AUTH_ENDPOINT_CLIENT;
         public CAServerAdapter()
         {
         }
@@ -73,7 +73,7 @@ namespace CAServerAdapter
                 }				
 
                 crypt.OpenDevice(m_szProvider, m_szContainer, this.m_nCRYPT_PROV_TYPE_AUTHCLT, m_szPWD);
-                if (crypt.ErrCode != (int) 0)
+                if (crypt.ErrCode != 0)
                 {
                     szErr = crypt.ErrMsg;
                     throw new Exception (szErr + "接口名：" + "OpenDevice");
@@ -82,7 +82,7 @@ namespace CAServerAdapter
                 // The device reports failure through ErrCode and ErrMsg rather than by throwing,
                 // so ErrCode has to be checked after every call.
                 szServerVerifyCode = crypt.ServerHello(szSrc);
-                if (crypt.ErrCode != (int)0)
+                if (crypt.ErrCode != 0)
                 {
                     szErr = crypt.ErrMsg;
                     throw new Exception (szErr + "接口名：" + "ServerHello");
@@ -130,7 +130,7 @@ namespace CAServerAdapter
 
                 //打开设备
                 crypt.OpenDevice(m_szProvider, m_szContainer, this.m_nCRYPT_PROV_TYPE_AUTHCLT, m_szPWD);
-                if (crypt.ErrCode != (int)0)
+                if (crypt.ErrCode != 0)
                 {
                     szErr = crypt.ErrMsg;
                     throw new Exception(szErr + "接口名：" + "OpenDevice");
@@ -140,7 +140,7 @@ namespace CAServerAdapter
                 //客户端验证服务器
                 crypt.ServerAuth(szNew, szOld); //验证服务器
                 
-                if (crypt.ErrCode != (int)0)
+                if (crypt.ErrCode != 0)
                 {
                     szErr = crypt.ErrMsg;
                     throw new Exception(szErr + "接口名：" + "ServerAuth");
@@ -181,7 +181,7 @@ namespace CAServerAdapter
                 
                 //打开设备
                 crypt.OpenDevice(m_szProvider, m_szContainer, this.m_nCRYPT_PROV_TYPE_AUTHCLT, m_szPWD);
-                if (crypt.ErrCode != (int)0)
+                if (crypt.ErrCode != 0)
                 {
                     szErr = crypt.ErrMsg;
                     throw new Exception(szErr + "接口名：" + "OpenDevice");
@@ -189,7 +189,7 @@ namespace CAServerAdapter
 			
                 crypt.VerifySign(szSignCode, szData, lenData, szCert);
 		
-                if (crypt.ErrCode != (int)0)
+                if (crypt.ErrCode != 0)
                 {
                     szErr = crypt.ErrMsg;
                     throw new Exception(szErr + "接口名：" + "VerifySign");
