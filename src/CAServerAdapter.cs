@@ -97,7 +97,7 @@ namespace CAServerAdapter
             {
                 // szErr is overwritten with the message of the caught exception, so for device
                 // errors it also carries the interface name appended at the throw.
-                szErr = e.Message.ToString();
+                szErr = e.Message;
                 throw new CAException ("连接验证服务器失败!",e);
             }			
             finally
@@ -149,7 +149,7 @@ namespace CAServerAdapter
             }
             catch (Exception e)
             {
-                szErr = e.Message.ToString();
+                szErr = e.Message;
                 throw new CAException("连接验证服务器失败!", e);
             }			
             finally
@@ -197,7 +197,7 @@ namespace CAServerAdapter
             }
             catch (Exception e)
             {
-                szErr = e.Message.ToString();
+                szErr = e.Message;
                 throw new CAException("连接验证服务器失败!", e);
             }			
             finally
